@@ -18,9 +18,9 @@ namespace TestUploadService
             var config = builder.Build();
             var pathToApp = config.GetValue<string>("pathApp");
             var pathDicom = config.GetValue<string>("pathDicom");
-            // pathDicom holds comma-separated folders with no trimming, so a space after a comma
-            // becomes part of the next path.
-            foreach (var path in pathDicom.Split(","))
+            // pathDicom holds comma-separated folders; each is trimmed, so a space after a comma
+            // is not part of the next path.
+            foreach (var path in pathDicom.Split(",", StringSplitOptions.TrimEntries))
             {
                 foreach (var file in GetFiles(path))
                 {

@@ -276,7 +276,6 @@ namespace FileRouterUploader.Services
                         var waitMs = 10000;
                         while (repeat < 3)
                         {
-                            repeat++;
                             try
                             {
                                 var (needToCheck, nodeFind) = _http.CheckDuplicatesByHash(fileInfo);
@@ -300,6 +299,7 @@ namespace FileRouterUploader.Services
                                 _logger.Error($"Count {repeat}. " + e);
                                 Thread.Sleep(waitMs);
                                 waitMs += 5000;
+                                repeat++;
                             }
                         }
 
