@@ -133,6 +133,23 @@ namespace FileRouterUploader.Tests
         }
 
         [Fact]
+        public void HashCheckThatSucceedsOnItsLastTryIsUploadedAndNotMovedToHttpError()
+        {
+            var url = StartUploadServer();
+            var worker = StartService(url, hashDays: 30).Services.GetRequiredService<IWorker>();
+            _processes[0].Kill(true);
+            _processes[0].WaitForExit();
+
+            worker.AddJob(Dicom("a.dcm", "1.2.3.1"));
+            // the first two tries fail at about 1 s and 11 s, the last one comes at about 26 s
+            Thread.Sleep(16000);
+            StartUploadServer(url);
+
+            WaitForUploads(1);
+            Assert.Empty(Directory.GetFiles(Path.Combine(WorkPath, "HttpError")));
+        }
+
+        [Fact]
         public void NonDicomJobEndsInInvalidFile()
         {
             var worker = StartService(StartUploadServer()).Services.GetRequiredService<IWorker>();
@@ -230,12 +247,15 @@ namespace FileRouterUploader.Tests
             return host;
         }
 
-        private string StartUploadServer()
+        private string StartUploadServer(string url = null)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-            listener.Stop();
+            if (url == null)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+                listener.Stop();
+            }
             _processes.Add(Process.Start(Built("stubs/UploadServer", "UploadServer", "--urls", url, "--Login", Login,
                 "--Password", Password, "--StoragePath", Storage, "--Logging:LogLevel:Default", "Warning")));
             using var client = new HttpClient();

@@ -188,7 +188,7 @@ namespace FileRouterUploader.Services
                         {
                             if (!_duplicateSopDictionary.TryAdd(tagInfo.sopInstance, DateTime.Now.AddMinutes(_configuration.CacheDuplicateInterval)))
                             {
-                                if (_duplicateSopDictionary[tagInfo.sopInstance] >= DateTime.Now)
+                                if (_duplicateSopDictionary.TryGetValue(tagInfo.sopInstance, out var expires) && expires >= DateTime.Now)
                                 {
                                     _logger.Info($"Duplicate by SOPInstanceUID file: {path}");
                                     _filesToDeleteQueue.Enqueue($"{filePathJob}.job");
@@ -299,8 +299,8 @@ namespace FileRouterUploader.Services
                                 _logger.Error($"Count {repeat}. " + e);
                                 Thread.Sleep(waitMs);
                                 waitMs += 5000;
-                                repeat++;
                             }
+                            repeat++;
                         }
 
                         if (repeat >= 3)
@@ -360,8 +360,8 @@ namespace FileRouterUploader.Services
                                 _logger.Error($"Count {repeat}. " + e);
                                 Thread.Sleep(waitMs);
                                 waitMs += 5000;
-                                repeat++;
                             }
+                            repeat++;
                         }
                         
                         if (repeat >= 3)
