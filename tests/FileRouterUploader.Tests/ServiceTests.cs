@@ -212,7 +212,7 @@ namespace FileRouterUploader.Tests
             File.WriteAllText(app, $"#!/bin/sh\necho \"$1\" >> '{passed}'\n");
             File.SetUnixFileMode(app, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-            var start = Built("002_TestUploadService/src", "TestUploadService");
+            var start = Built("src/TestUploadService", "TestUploadService");
             start.Environment["pathApp"] = app;
             start.Environment["pathDicom"] = $"{dirA}, {dirB}";
             start.RedirectStandardOutput = true;
