@@ -38,7 +38,7 @@ namespace FileRouterUploader.Services
         /// Asks whether a file with the same hash was received in the last MaxDaysCheckDuplicateHash days
         /// </summary>
         /// <param name="fileInfo">File to send</param>
-        public (bool needToCheck, bool nodeFind) CheckDuplicatesByHash(UploadFileInfo fileInfo)
+        public (bool isChecked, bool isDuplicate) CheckDuplicatesByHash(UploadFileInfo fileInfo)
         {
             var answer = Send(HttpMethod.Get,
                 $"api/files/exists?hash={Uri.EscapeDataString(fileInfo.FileHash)}&days={_configuration.MaxDaysCheckDuplicateHash}", null);
@@ -49,7 +49,7 @@ namespace FileRouterUploader.Services
         /// Uploads the job's .bz2 file with its tags
         /// </summary>
         /// <param name="fileInfo">File to send</param>
-        public (bool needToUpload, string id) UploadFile(UploadFileInfo fileInfo)
+        public (bool isUploaded, string id) UploadFile(UploadFileInfo fileInfo)
         {
             using var file = File.OpenRead(fileInfo.Path + ".bz2");
             using var content = new MultipartFormDataContent

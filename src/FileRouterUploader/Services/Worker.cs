@@ -278,10 +278,10 @@ namespace FileRouterUploader.Services
                         {
                             try
                             {
-                                var (needToCheck, nodeFind) = _http.CheckDuplicatesByHash(fileInfo);
-                                if (needToCheck)
+                                var (isChecked, isDuplicate) = _http.CheckDuplicatesByHash(fileInfo);
+                                if (isChecked)
                                 {
-                                    if (nodeFind)
+                                    if (isDuplicate)
                                     {
                                         _logger.Info($"File is duplicate by hash: {fileInfo.FileName}");
                                         _filesToDeleteQueue.Enqueue(fileInfo.Path + ".bz2");
@@ -346,8 +346,8 @@ namespace FileRouterUploader.Services
                         {
                             try
                             {
-                                var (needToUpload, id) = _http.UploadFile(fileInfo);
-                                if (needToUpload)
+                                var (isUploaded, id) = _http.UploadFile(fileInfo);
+                                if (isUploaded)
                                 {
                                     fileId = id;
                                     _filesToDeleteQueue.Enqueue(fileInfo.Path + ".bz2");
